@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
+using System.Xml.Linq;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using GALLANIX.WebServer.Services;
@@ -61,6 +63,76 @@ namespace GALLANIX.WebServer.Tests
         {
             HttpResponseMessage response = await client.GetAsync("/cvdrbackup/status?companyid=x&csguid=G");
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        }
+
+        private Task<HttpResponseMessage> PostWorkflow(string job, string workflowXml)
+        {
+            return client.PostAsync($"/cvdrbackup/{job}", new StringContent(workflowXml, Encoding.UTF8, "application/xml"));
+        }
+
+        private async Task<XElement> PostFile(string job, int companyId, string commcellId, int setId, string fileName, long sizeInBytes)
+        {
+            HttpResponseMessage response = await PostWorkflow(job, $"<Workflow><options><inputs><item><companyId>{companyId}</companyId><commcellId>{commcellId}</commcellId>"
+                + $"<setId>{setId}</setId><fileName>{fileName}</fileName><sizeInBytes>{sizeInBytes}</sizeInBytes></item></inputs></options></Workflow>");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return XElement.Parse(await response.Content.ReadAsStringAsync()).Element("item");
+        }
+
+        [Fact]
+        public async Task SetupAnswersContainerDetailsAndACreateWriteSignatureForTheBlob()
+        {
+            XElement item = await PostFile("setup", 10, "2A1F", 7, "dr.dmp", 1024);
+            Assert.Equal("http://127.0.0.1:10000/devstoreaccount1/drbackup", (string)item.Element("containerUrl"));
+            Assert.Equal("devstoreaccount1", (string)item.Element("containerUsername"));
+            Assert.Equal("Azure", (string)item.Element("containerType"));
+            Assert.Equal("10/SET_7/dr.dmp", (string)item.Element("blobPath"));
+            Assert.Contains("sp=cw", (string)item.Element("signature"));
+        }
+
+        [Fact]
+        public async Task WorkflowWithoutInputsAnswersBadRequest()
+        {
+            HttpResponseMessage response = await PostWorkflow("setup", "<Workflow><inputs/></Workflow>");
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        }
+
+        [Fact]
+        public async Task FinalizeRecordsTheFileAndAgainUpdatesItsSize()
+        {
+            XElement item = await PostFile("finalize", 11, "2A1F", 7, "dr.dmp", 5);
+            Assert.Equal("11/SET_7/dr.dmp", (string)item.Element("blobPath"));
+            await PostFile("finalize", 11, "2A1F", 7, "dr.dmp", 9);
+
+            JsonElement info = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/info?companyid=11");
+            Assert.Equal(1, info.GetProperty("totalCount").GetInt32());
+            Assert.Equal(9, info.GetProperty("files")[0].GetProperty("sizeInBytes").GetInt64());
+        }
+
+        [Fact]
+        public async Task InfoFiltersByCommCellAndPages()
+        {
+            await PostFile("finalize", 12, "2A1F", 7, "a.dmp", 1);
+            await PostFile("finalize", 12, "2A1F", 7, "b.dmp", 1);
+            await PostFile("finalize", 12, "3B2E", 8, "c.dmp", 1);
+
+            JsonElement commcell = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/info?companyid=12&commcellid=3B2E");
+            Assert.Equal("c.dmp", Assert.Single(commcell.GetProperty("files").EnumerateArray()).GetProperty("fileName").GetString());
+            JsonElement page = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/info?companyid=12&pageno=1&pagesize=1");
+            Assert.Equal(3, page.GetProperty("totalCount").GetInt32());
+            Assert.Equal("b.dmp", Assert.Single(page.GetProperty("files").EnumerateArray()).GetProperty("fileName").GetString());
+        }
+
+        [Fact]
+        public async Task DownloadGivesAReadSignatureForARecordedFileOnly()
+        {
+            await PostFile("finalize", 13, "2A1F", 7, "dr.dmp", 1);
+
+            JsonElement download = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/download?companyId=13&setId=7&fileName=dr.dmp");
+            Assert.Equal("http://127.0.0.1:10000/devstoreaccount1/drbackup/13/SET_7/dr.dmp", download.GetProperty("fileUrl").GetString());
+            Assert.Contains("sp=r&", download.GetProperty("signature").GetString());
+            HttpResponseMessage unknown = await client.GetAsync("/cvdrbackup/download?companyId=13&setId=7&fileName=other.dmp");
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            Assert.Equal("404", (string)XElement.Parse(await unknown.Content.ReadAsStringAsync()).Attribute("errorCode"));
         }
     }
 }
