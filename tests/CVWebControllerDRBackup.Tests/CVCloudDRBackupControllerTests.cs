@@ -134,5 +134,46 @@ namespace GALLANIX.WebServer.Tests
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
             Assert.Equal("404", (string)XElement.Parse(await unknown.Content.ReadAsStringAsync()).Attribute("errorCode"));
         }
+
+        private async Task<int> FileRequest(int companyId, int setId)
+        {
+            HttpResponseMessage response = await client.PostAsJsonAsync("/cvdrbackup/requests", new { companyId, commcellId = "2A1F", setId, comments = "restore" });
+            return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("requestId").GetInt32();
+        }
+
+        [Fact]
+        public async Task FiledRequestsGetIdsOfTheirOwn()
+        {
+            Assert.NotEqual(await FileRequest(20, 1), await FileRequest(20, 1));
+        }
+
+        [Fact]
+        public async Task RequestsListFiltersAndPages()
+        {
+            int first = await FileRequest(21, 1);
+            int second = await FileRequest(21, 2);
+
+            JsonElement set = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/requests?companyId=21&setId=2&status=1");
+            Assert.Equal(second, Assert.Single(set.GetProperty("requests").EnumerateArray()).GetProperty("requestId").GetInt32());
+            JsonElement page = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/requests?companyId=21&pageNo=1&pageSize=1");
+            Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
+            Assert.Equal(second, Assert.Single(page.GetProperty("requests").EnumerateArray()).GetProperty("requestId").GetInt32());
+        }
+
+        [Fact]
+        public async Task ApprovalSetsStatusOnlyForARequestOfTheCompany()
+        {
+            int approved = await FileRequest(22, 1);
+            int declined = await FileRequest(22, 1);
+
+            HttpResponseMessage approval = await client.PutAsJsonAsync("/cvdrbackup/requests", new { requestId = approved, companyId = 22, approve = true });
+            Assert.Equal(2, (await approval.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("status").GetInt32());
+            HttpResponseMessage decline = await client.PutAsJsonAsync("/cvdrbackup/requests", new { requestId = declined, companyId = 22, approve = false });
+            Assert.Equal(3, (await decline.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("status").GetInt32());
+            JsonElement list = await client.GetFromJsonAsync<JsonElement>("/cvdrbackup/requests?companyId=22&status=2");
+            Assert.Equal(approved, Assert.Single(list.GetProperty("requests").EnumerateArray()).GetProperty("requestId").GetInt32());
+            HttpResponseMessage otherCompany = await client.PutAsJsonAsync("/cvdrbackup/requests", new { requestId = approved, companyId = 23, approve = false });
+            Assert.Equal(HttpStatusCode.NotFound, otherCompany.StatusCode);
+        }
     }
 }

@@ -86,9 +86,44 @@ namespace GALLANIX.WebServer.Handlers
             return new CVDRBackupFinalizeResponse { Item = new CVDRBackupOutputItem { StorageUrl = Storage["StorageUrl"], ContainerUrl = ContainerUrl, BlobPath = file.BlobPath } };
         }
 
-        public CVDRBackupAccessRequestResponse SubmitDRBackupRequest(CVDRBackupAccessRequest request) => throw new NotImplementedException();
-        public CVDRBackupRequests GetDRBackupRequests(int companyId, string commcellId, int setId, int status, int pageNo, int pageSize) => throw new NotImplementedException();
-        public CVDRBackupApprovalResponse ApproveDenyDRBackupRequest(CVDRBackupApproval approval) => throw new NotImplementedException();
+        /// <summary>
+        /// Files a pending access request; the database makes its id
+        /// </summary>
+        public CVDRBackupAccessRequestResponse SubmitDRBackupRequest(CVDRBackupAccessRequest request)
+        {
+            request.RequestId = 0;
+            request.Status = 1;
+            request.RequestTime = DateTime.UtcNow;
+
+            using CVCloudDRBackupDbContext db = new CVCloudDRBackupDbContext();
+            db.Requests.Add(request);
+            db.SaveChanges();
+            return new CVDRBackupAccessRequestResponse { RequestId = request.RequestId };
+        }
+
+        /// <summary>
+        /// Lists the access requests; 0 or empty means any, page size 0 gives all
+        /// </summary>
+        public CVDRBackupRequests GetDRBackupRequests(int companyId, string commcellId, int setId, int status, int pageNo, int pageSize)
+        {
+            using CVCloudDRBackupDbContext db = new CVCloudDRBackupDbContext();
+            IQueryable<CVDRBackupAccessRequest> requests = db.Requests.Where(r => (companyId == 0 || r.CompanyId == companyId)
+                && (string.IsNullOrEmpty(commcellId) || r.CommcellId == commcellId) && (setId == 0 || r.SetId == setId) && (status == 0 || r.Status == status));
+            return new CVDRBackupRequests { TotalCount = requests.Count(), Requests = GetPage(requests.OrderBy(r => r.RequestId), pageNo, pageSize).ToList() };
+        }
+
+        /// <summary>
+        /// Approves (status 2) or declines (status 3) an access request of a company
+        /// </summary>
+        public CVDRBackupApprovalResponse ApproveDenyDRBackupRequest(CVDRBackupApproval approval)
+        {
+            using CVCloudDRBackupDbContext db = new CVCloudDRBackupDbContext();
+            CVDRBackupAccessRequest request = db.Requests.FirstOrDefault(r => r.RequestId == approval.RequestId && r.CompanyId == approval.CompanyId)
+                ?? throw new HandlerException(404, $"Access request [{approval.RequestId}] of company [{approval.CompanyId}] is not found");
+            request.Status = approval.Approve ? 2 : 3;
+            db.SaveChanges();
+            return new CVDRBackupApprovalResponse { RequestId = request.RequestId, Status = request.Status };
+        }
 
         /// <summary>
         /// Page pageNo, counted from 0, of pageSize items; page size 0 gives all
