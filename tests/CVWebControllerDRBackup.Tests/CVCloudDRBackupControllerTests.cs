@@ -84,6 +84,7 @@ namespace GALLANIX.WebServer.Tests
             XElement item = await PostFile("setup", 10, "2A1F", 7, "dr.dmp", 1024);
             Assert.Equal("http://127.0.0.1:10000/devstoreaccount1/drbackup", (string)item.Element("containerUrl"));
             Assert.Equal("devstoreaccount1", (string)item.Element("containerUsername"));
+            Assert.Equal(string.Empty, (string)item.Element("containerPassword"));
             Assert.Equal("Azure", (string)item.Element("containerType"));
             Assert.Equal("10/SET_7/dr.dmp", (string)item.Element("blobPath"));
             Assert.Contains("sp=cw", (string)item.Element("signature"));

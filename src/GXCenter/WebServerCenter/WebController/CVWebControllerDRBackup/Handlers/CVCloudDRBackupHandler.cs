@@ -53,7 +53,7 @@ namespace GALLANIX.WebServer.Handlers
                 {
                     ContainerUrl = ContainerUrl,
                     ContainerUsername = Storage["AccountName"],
-                    ContainerPassword = Storage["AccountKey"],
+                    ContainerPassword = string.Empty,
                     ContainerType = "Azure",
                     BlobPath = blobPath,
                     Signature = GetSignature(blobPath, BlobSasPermissions.Create | BlobSasPermissions.Write)
