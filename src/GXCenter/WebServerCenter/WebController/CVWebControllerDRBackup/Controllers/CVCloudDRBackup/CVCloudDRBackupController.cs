@@ -83,8 +83,8 @@ namespace GALLANIX.WebServer.Controllers.CVCloudDRBackup
             {
                 int companyid = GetConvertParameter<int>("companyId", 0, "GetCVDRBackupDownloadDetails");
                 int setid = GetConvertParameter<int>("setId", 0, "GetCVDRBackupDownloadDetails");
-                string filenName = GetConvertParameter<string>("fileName", string.Empty, "GetCVDRBackupDownloadDetails");
-                return Ok(new CVCloudDRBackupHandler().GetCVDRBackupDownloadInfo(companyid, setid, filenName));
+                string filename = GetConvertParameter<string>("fileName", string.Empty, "GetCVDRBackupDownloadDetails");
+                return Ok(new CVCloudDRBackupHandler().GetCVDRBackupDownloadInfo(companyid, setid, filename));
             }
             catch (HandlerException hex)
             {
@@ -172,8 +172,8 @@ namespace GALLANIX.WebServer.Controllers.CVCloudDRBackup
                 int setid = GetConvertParameter<int>("setId", 0, "GetCVDRBackupRequests");
                 int status = GetConvertParameter<int>("status", 0, "GetCVDRBackupRequests");
                 int pageNo = GetConvertParameter<int>("pageNo", 0, "GetCVDRBackupRequests");
-                int pageiSze = GetConvertParameter<int>("pageSize", 0, "GetCVDRBackupRequests");
-                return Ok(new CVCloudDRBackupHandler().GetDRBackupRequests(companyid, commcellId, setid, status, pageNo, pageiSze));
+                int pageSize = GetConvertParameter<int>("pageSize", 0, "GetCVDRBackupRequests");
+                return Ok(new CVCloudDRBackupHandler().GetDRBackupRequests(companyid, commcellId, setid, status, pageNo, pageSize));
             }
             catch (HandlerException hex)
             {
