@@ -37,7 +37,7 @@ namespace GALLANIX.WebServer.Handlers
         {
             using CVCloudDRBackupDbContext db = new CVCloudDRBackupDbContext();
             DRBackupFile file = db.Files.Find(companyId, setId, fileName)
-                ?? throw new HandlerException(404, $"DR backup file [{fileName}] of set [{setId}] of company [{companyId}] is not found");
+                ?? throw new HandlerException(StatusCodes.Status404NotFound, $"DR backup file [{fileName}] of set [{setId}] of company [{companyId}] is not found");
             return new CVDRBackupDownloadItem { FileUrl = $"{ContainerUrl}/{file.BlobPath}", Signature = GetSignature(file.BlobPath, BlobSasPermissions.Read) };
         }
 
@@ -119,7 +119,7 @@ namespace GALLANIX.WebServer.Handlers
         {
             using CVCloudDRBackupDbContext db = new CVCloudDRBackupDbContext();
             CVDRBackupAccessRequest request = db.Requests.FirstOrDefault(r => r.RequestId == approval.RequestId && r.CompanyId == approval.CompanyId)
-                ?? throw new HandlerException(404, $"Access request [{approval.RequestId}] of company [{approval.CompanyId}] is not found");
+                ?? throw new HandlerException(StatusCodes.Status404NotFound, $"Access request [{approval.RequestId}] of company [{approval.CompanyId}] is not found");
             request.Status = approval.Approve ? 2 : 3;
             db.SaveChanges();
             return new CVDRBackupApprovalResponse { RequestId = request.RequestId, Status = request.Status };
